@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace ExpressGuard.Core.Updates;
+
+/// <summary>
+/// Kinds of update notice.
+/// </summary>
+public enum UpdateNoticeKind { NewVersion, Ratchet }
