@@ -122,13 +122,13 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
 
     private static async Task<int> RunDueAsync(TextWriter output, CancellationToken ct)
     {
-        var results = await Runner.RunDueAsync(log: null, ct: ct);
+        var results = await Runner.RunDueAsync(progress: null, ct: ct);
         // A null result means another run holds the lock. The scheduled task must not see that as
         // a failure, so it exits 0 with no output.
         if (results is null) return 0; // another run is in progress: nothing to report
         foreach (var (name, kind, r) in results) await output.WriteLineAsync($"{(r.Ok ? "ok    " : "FAILED")} {name} {kind}: {r.Message}");
         // Exit 3 if any job failed, so the scheduled task and scripts can alert on it.
-        return results.Any(r => !r.r.Ok) ? 3 : 0;
+        return results.Any(r => !r.Result.Ok) ? 3 : 0;
     }
 
     private static async Task<int> BackupAsync(string[] args, TextWriter output, TextWriter error, CancellationToken ct)
@@ -137,18 +137,18 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
         // --kind defaults to full when absent. An unrecognised value maps to null and is rejected
         // below, rather than silently taking full.
         var kind = options.TryGetValue("kind", out var k)
-            ? k!.ToLowerInvariant() switch { "full" => (JobKind?)JobKind.Full, "diff" => JobKind.Differential, "log" => JobKind.Log, _ => null }
+            ? k!.ToLowerInvariant() switch { "full" => (JobKind?)JobKind.Full, "diff" => JobKind.Diff, "log" => JobKind.Log, _ => null }
             : JobKind.Full;
         if (kind is null) return Fail(error, "--kind must be full, diff or log.");
 
-        var results = await Runner.RunNowAsync(options.GetValueOrDefault("instance"), options.GetValueOrDefault("database"), kind.Value, log: output.WriteLine, ct: ct);
+        var results = await Runner.RunNowAsync(options.GetValueOrDefault("instance"), options.GetValueOrDefault("database"), kind.Value, progress: output.WriteLine, ct: ct);
         // Unlike run-due, a manual backup that finds another run in progress is reported as an
         // error, because the user asked for this run.
         if (results is null) return Fail(error, "Another ExpressGuard run is in progress. Try again in a minute.");
         if (results.Count == 0) await output.WriteLineAsync("Nothing to back up (no instance or database matched).");
         // Skipped jobs still count as Ok and do not affect the exit code.
         foreach (var (name, _, r) in results) await output.WriteLineAsync($"{(r.Ok ? r.Skipped ? "skip  " : "ok    " : "FAILED")} {name}: {r.Message}");
-        return results.Any(r => !r.r.Ok) ? 3 : 0;
+        return results.Any(r => !r.Result.Ok) ? 3 : 0;
     }
 
     private static async Task<int> RestoreTestAsync(string[] args, TextWriter output, TextWriter error, CancellationToken ct)
@@ -156,10 +156,10 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
         var options = Options(args, out _);
         // The license check comes before any run, so the free edition never starts a restore test.
         if (!Core.Licensing.AppLicense.IsPaidEdition) return Fail(error, "The restore test needs a license or the free trial.");
-        var results = await Runner.RunNowAsync(options.GetValueOrDefault("instance"), options.GetValueOrDefault("database"), JobKind.RestoreTest, log: output.WriteLine, ct: ct);
+        var results = await Runner.RunNowAsync(options.GetValueOrDefault("instance"), options.GetValueOrDefault("database"), JobKind.RestoreTest, progress: output.WriteLine, ct: ct);
         if (results is null) return Fail(error, "Another ExpressGuard run is in progress. Try again in a minute.");
         foreach (var (name, _, r) in results) await output.WriteLineAsync($"{(r.Ok ? r.Skipped ? "skip  " : "ok    " : "FAILED")} {name}: {r.Message}");
-        return results.Any(r => !r.r.Ok) ? 3 : 0;
+        return results.Any(r => !r.Result.Ok) ? 3 : 0;
     }
 
     private static int Status(TextWriter output)
@@ -294,7 +294,7 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
                 if (options.TryGetValue("databases", out var dbs) && dbs != "true")
                 {
                     instance.AllUserDatabases = false;
-                    instance.Databases = dbs.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                    instance.Databases = dbs.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
                 }
                 settings.Instances.Add(instance);
                 SettingsStore.Save(settings);
@@ -588,10 +588,10 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
                     // removing existing ones do not check the license.
                     if (!Core.Licensing.AppLicense.IsPaidEdition) return Fail(error, "Notification destinations need a license or the free trial (the tray message works without). See: license status");
                     if (pos.Count != 1 || !options.TryGetValue("name", out var name)) return Fail(error, "Use: alerts add <kind> --name <label> ...");
-                    string target; SolGrpUnltd.NotificationCentral.DestinationKind kind;
+                    string target; TelteFen.NotificationCentral.DestinationKind kind;
                     if (pos[0].Equals("smtp", StringComparison.OrdinalIgnoreCase))
                     {
-                        kind = SolGrpUnltd.NotificationCentral.DestinationKind.Smtp;
+                        kind = TelteFen.NotificationCentral.DestinationKind.Smtp;
                         // The SMTP password is optional. Only a named but empty variable stops the
                         // command.
                         var pass = Env(options, "password-env", error, out var bad); if (bad) return 2;
@@ -599,20 +599,20 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
                         // rejected.
                         var security = (options.GetValueOrDefault("security") ?? "starttls").ToLowerInvariant() switch
                         {
-                            "ssl" => SolGrpUnltd.NotificationCentral.SmtpSecurity.SslOnConnect,
-                            "none" => SolGrpUnltd.NotificationCentral.SmtpSecurity.None,
-                            _ => SolGrpUnltd.NotificationCentral.SmtpSecurity.StartTls,
+                            "ssl" => TelteFen.NotificationCentral.SmtpSecurity.SslOnConnect,
+                            "none" => TelteFen.NotificationCentral.SmtpSecurity.None,
+                            _ => TelteFen.NotificationCentral.SmtpSecurity.StartTls,
                         };
-                        var to = (options.GetValueOrDefault("to") ?? "").Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                        target = new SolGrpUnltd.NotificationCentral.SmtpSettings(
-                            options.GetValueOrDefault("host") ?? "", int.TryParse(options.GetValueOrDefault("port"), out var p) ? p : security == SolGrpUnltd.NotificationCentral.SmtpSecurity.SslOnConnect ? 465 : 587,
+                        var to = (options.GetValueOrDefault("to") ?? "").Split(',', ';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                        target = new TelteFen.NotificationCentral.SmtpSettings(
+                            options.GetValueOrDefault("host") ?? "", int.TryParse(options.GetValueOrDefault("port"), out var p) ? p : security == TelteFen.NotificationCentral.SmtpSecurity.SslOnConnect ? 465 : 587,
                             security, options.GetValueOrDefault("user"), pass, options.GetValueOrDefault("from") ?? "", null, to).ToTarget();
                     }
                     else
                     {
                         // LocalTray and Smtp parse as kinds but are refused on this path. The tray
                         // is switched with "alerts tray" and SMTP goes through the branch above.
-                        if (!SolGrpUnltd.NotificationCentral.DestinationKinds.TryParse(pos[0], out kind) || kind == SolGrpUnltd.NotificationCentral.DestinationKind.LocalTray || kind == SolGrpUnltd.NotificationCentral.DestinationKind.Smtp)
+                        if (!TelteFen.NotificationCentral.DestinationKinds.TryParse(pos[0], out kind) || kind == TelteFen.NotificationCentral.DestinationKind.LocalTray || kind == TelteFen.NotificationCentral.DestinationKind.Smtp)
                             return Fail(error, "Unknown kind. Use slack, teams, discord, googlechat, pagerduty, webhook or smtp.");
                         var env = Env(options, "target-env", error, out var bad); if (bad || env is null) return Fail(error, "--target-env <VAR> is required (the variable holds the URL or key).");
                         target = env;
@@ -663,7 +663,7 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
                 default: return Fail(error, "Use: alerts list | add | remove | test | sample | tray | recovery");
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or SolGrpUnltd.NotificationCentral.Client.NotificationCentralException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or TelteFen.NotificationCentral.Client.NotificationCentralException or UnauthorizedAccessException)
         { return Fail(error, ex.Message + (ex is UnauthorizedAccessException ? " Run as administrator." : "")); }
     }
 
@@ -679,17 +679,17 @@ ExpressGuard needs administrator rights to change settings. Local backups are pl
                 return 0;
             case "trial" when args.Length == 2:
                 var trial = await Core.Licensing.AppLicense.StartTrialAsync(args[1], output.WriteLine);
-                if (!trial.ok) return Fail(error, trial.message);
+                if (!trial.Ok) return Fail(error, trial.Message);
                 output.WriteLine(Core.Licensing.AppLicense.StatusText());
                 return 0;
             case "import" when args.Length == 2:
                 var imported = await Core.Licensing.AppLicense.ImportLicenseFileAsync(args[1]);
-                if (!imported.ok) return Fail(error, imported.message);
+                if (!imported.Ok) return Fail(error, imported.Message);
                 output.WriteLine(Core.Licensing.AppLicense.StatusText());
                 return 0;
             case "activate" when args.Length == 3:
                 var act = await Core.Licensing.AppLicense.ActivateAsync(args[1], args[2], output.WriteLine);
-                if (!act.ok) return Fail(error, act.message);
+                if (!act.Ok) return Fail(error, act.Message);
                 output.WriteLine(Core.Licensing.AppLicense.StatusText());
                 return 0;
             default: return Fail(error, "Use: license status | trial <email> | activate <key> <email> | import <file>");

@@ -49,8 +49,8 @@ public sealed class FolderDestination : IDestination
             var temp = target + ".partial";
             // 1 MiB buffers with WriteThrough so the data reaches the disk before the rename makes
             // it visible.
-            await using (var src = File.OpenRead(localPath))
-            await using (var dst = new FileStream(temp, FileMode.Create, FileAccess.Write,
+            using (var src = File.OpenRead(localPath))
+            using (var dst = new FileStream(temp, FileMode.Create, FileAccess.Write,
                 FileShare.None, 1 << 20, FileOptions.WriteThrough))
                 await src.CopyToAsync(dst, 1 << 20, ct);
             // Overwrite lets a repeated upload of the same name replace the earlier copy.

@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using Net48Crypto;
+using AesGcm = Net48Crypto.AesGcm;
 
 namespace ExpressGuard.Core.Engine;
 
@@ -131,7 +133,7 @@ public static class BackupCrypto
 
         public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
 
-        public override void Write(ReadOnlySpan<byte> data)
+        public void Write(ReadOnlySpan<byte> data)
         {
             while (data.Length > 0)
             {
@@ -210,7 +212,7 @@ public static class BackupCrypto
 
         public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
 
-        public override int Read(Span<byte> destination)
+        public int Read(Span<byte> destination)
         {
             // Loops because a chunk may hold zero bytes; 0 is returned only after the last chunk
             // was consumed.
@@ -232,7 +234,7 @@ public static class BackupCrypto
             // present head makes ReadExactly throw EndOfStreamException.
             if (_in.Read(head, 0, 1) == 0) throw new InvalidDataException("The encrypted backup is cut short.");  // the stream ended before its last chunk
             _in.ReadExactly(head.AsSpan(1));
-            var nonce = head[..12];
+            var nonce = head.AsSpan(0, 12).ToArray();
             var len = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(12, 4));
             // The length is not authenticated yet; the bound keeps a damaged value from forcing a
             // huge allocation.

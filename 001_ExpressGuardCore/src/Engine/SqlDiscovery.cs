@@ -1,4 +1,4 @@
-using Microsoft.Data.Sql;
+using System.Data.Sql;
 using Microsoft.Win32;
 
 namespace ExpressGuard.Core.Engine;

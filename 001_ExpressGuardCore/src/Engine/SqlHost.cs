@@ -1,5 +1,5 @@
 using System.Data;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using ExpressGuard.Core.Config;
 
 namespace ExpressGuard.Core.Engine;
@@ -51,7 +51,7 @@ public sealed class SqlHost : ISqlHost, IAsyncDisposable
 
     private readonly SqlConnection _conn;
 
-    public SqlHost(InstanceConfig instance, string? password)
+    public SqlHost(InstanceConfig instance, string? password = null)
     {
         var csb = new SqlConnectionStringBuilder
         {
@@ -63,7 +63,7 @@ public sealed class SqlHost : ISqlHost, IAsyncDisposable
         };
         // With integrated security the password is ignored; a SQL login with no stored password
         // still connects with an empty one.
-        if (instance.Auth == SqlAuthMode.WindowsIntegrated) csb.IntegratedSecurity = true;
+        if (instance.Auth == SqlAuthMode.Windows) csb.IntegratedSecurity = true;
         else { csb.UserID = instance.User; csb.Password = password ?? ""; }
         _conn = new SqlConnection(csb.ConnectionString);
     }
@@ -250,11 +250,11 @@ public sealed class SqlHost : ISqlHost, IAsyncDisposable
     /// <summary>Gives NT AUTHORITY\SYSTEM membership of the sysadmin fixed server role, so the LocalSystem service can back up databases it does not own.
     /// Idempotent: creates the login only when absent and adds membership only when not already present.
     /// Requires the caller to already be sysadmin.</summary>
-    public Task GrantSystemAccountAsync(CancellationToken ct) => RunAsync(async c => await c.ExecuteNonQueryAsync(ct),
+    public Task GrantSystemAccountAsync(CancellationToken ct = default) => RunAsync(async c => await c.ExecuteNonQueryAsync(ct),
         """
         IF NOT EXISTS (SELECT 1 FROM sys.server_principals WHERE name = N'NT AUTHORITY\SYSTEM') CREATE LOGIN [NT AUTHORITY\SYSTEM] FROM WINDOWS;
         IF IS_SRVROLEMEMBER(N'sysadmin', N'NT AUTHORITY\SYSTEM') = 0 ALTER SERVER ROLE [sysadmin] ADD MEMBER [NT AUTHORITY\SYSTEM];
         """, ct);
 
-    public async ValueTask DisposeAsync() => await _conn.DisposeAsync();
+    public ValueTask DisposeAsync() { _conn.Dispose(); return default; }
 }

@@ -53,7 +53,7 @@ public sealed class NotificationHub
 
     /// <summary>Open the store (flushing on the way out), under the cross-process lock.</summary>
     private async Task<T> WithAsync<T>(
-        Func<LocalNotificationService, LocalNotificationDispatcher, Task<T>> body, CancellationToken ct)
+        Func<LocalNotificationService, LocalNotificationDispatcher, Task<T>> body, CancellationToken ct = default)
     {
         // The lock is taken before the folder is created or the store is opened, so two processes
         // never create or load the file at the same moment.
