@@ -208,7 +208,10 @@ public static class BackupCrypto
         public ChunkReader(Stream input, byte[] key) { _in = input; _aes = new AesGcm(key, tagSizeInBytes: 16); }
 
         /// <summary>A stream that ended without its terminating chunk was cut.</summary>
-        public void EnsureFinished() { if (!_sawLast) throw new InvalidDataException("The encrypted backup is cut short."); }
+        public void EnsureFinished() { if (_failure != null) throw _failure; if (!_sawLast) throw new InvalidDataException("The encrypted backup is cut short."); }
+
+        /// <summary>Mono's GZipStream takes an exception from the stream it reads for its end; EnsureFinished throws it again.</summary>
+        private Exception? _failure;
 
         public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
 
@@ -219,7 +222,7 @@ public static class BackupCrypto
             while (_pos >= _plain.Length)
             {
                 if (_sawLast) return 0;
-                NextChunk();
+                try { NextChunk(); } catch (Exception e) { _failure = e; throw; }
             }
             var n = Math.Min(destination.Length, _plain.Length - _pos);
             _plain.AsSpan(_pos, n).CopyTo(destination);

@@ -13,17 +13,17 @@ public sealed partial class BackupEngine
     private async Task<JobResult> BackupAsync(InstanceConfig inst, ISqlHost host, DatabaseInfo db, BackupKind kind, CancellationToken ct)
     {
         DbStatus st = _status.For(inst.Id, db.Name);
-        st.LastAttemptUtc = UtcNow;
-        st.LastKind = kind.ToString();
-        string alertKey = "backup:" + inst.Id + ":" + db.Name;
-        string subject = $"{kind} backup of {db.Name} on {inst.Server} failed";
-
         // Neither is a failure: SQL Server has no log to back up in SIMPLE recovery, and a
         // differential or log needs a full to build on.
         if (kind == BackupKind.Log && !db.IsFullRecovery)
             return JobResult.Skip(db.Name + " uses the SIMPLE recovery model, which has no log backups.");
         if (kind != BackupKind.Full && st.LastFullOkUtc is null)
             return JobResult.Skip("No full backup of " + db.Name + " to build on yet.");
+
+        st.LastAttemptUtc = UtcNow;
+        st.LastKind = kind.ToString();
+        string alertKey = "backup:" + inst.Id + ":" + db.Name;
+        string subject = $"{kind} backup of {db.Name} on {inst.Server} failed";
 
         string folder = DbFolder(inst, db.Name);
         try { Directory.CreateDirectory(folder); }
