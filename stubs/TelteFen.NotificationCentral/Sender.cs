@@ -126,7 +126,11 @@ public sealed class LocalSender : ILocalSender
             using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(signingSecret));
             request.Headers.Add("X-Signature-256", "sha256=" + BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(json))).Replace("-", "").ToLowerInvariant());
         }
-        using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
+        HttpResponseMessage response;
+        // The framework's message alone does not say why; the inner one does (refused, not found...).
+        try { response = await Http.SendAsync(request, ct).ConfigureAwait(false); }
+        catch (HttpRequestException e) when (e.InnerException is { } inner) { throw new HttpRequestException(e.Message + " " + inner.Message, inner); }
+        using var _ = response;
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"The server answered {(int)response.StatusCode} {response.ReasonPhrase}.");
     }
