@@ -155,7 +155,7 @@ internal sealed class DestinationDialog : Form
         Show(_host, kind == DestinationKind.Sftp);
         Show(_port, kind == DestinationKind.Sftp);
         Show(_user, kind is DestinationKind.Sftp or DestinationKind.S3);
-        Show(_bucket, kind is DestinationKind.S3 or DestinationKind.Azure);
+        Show(_bucket, kind is DestinationKind.S3 or DestinationKind.AzureBlob);
         Show(_region, kind == DestinationKind.S3);
         Show(_endpoint, kind == DestinationKind.S3);
         Show(_secret, kind != DestinationKind.Folder);
@@ -209,7 +209,7 @@ internal sealed class DestinationDialog : Form
             DestinationKind.Folder when _location.Text.Trim().Length == 0 => "Enter the folder.",
             DestinationKind.Sftp when _host.Text.Trim().Length == 0 || _user.Text.Trim().Length == 0 => "Enter the SFTP host and user.",
             DestinationKind.S3 when _bucket.Text.Trim().Length == 0 || _user.Text.Trim().Length == 0 => "Enter the bucket and the access key id.",
-            DestinationKind.Azure when _bucket.Text.Trim().Length == 0 && !_secret.Text.TrimStart().StartsWith("http", StringComparison.OrdinalIgnoreCase) => "Enter the container (or a container SAS URL).",
+            DestinationKind.AzureBlob when _bucket.Text.Trim().Length == 0 && !_secret.Text.TrimStart().StartsWith("http", StringComparison.OrdinalIgnoreCase) => "Enter the container (or a container SAS URL).",
             _ => null
         };
         // A secret is required only for a new non-folder destination (empty name) with no stored

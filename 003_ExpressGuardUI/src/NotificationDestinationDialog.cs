@@ -14,13 +14,13 @@ internal sealed class NotificationDestinationDialog : Form
     private readonly ComboBox _security = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly DestinationKind _kind;
     private readonly bool _editing;
-    private readonly SmtpSettings _existingSmtp;
+    private readonly SmtpSettings? _existingSmtp;
 
     public string DestinationName => _name.Text.Trim();
     public string Target { get; private set; } = "";
 
     public NotificationDestinationDialog(DestinationKind kind, string title, string help,
-        DestinationInfo existing, SmtpSettings smtp)
+        DestinationInfo? existing = null, SmtpSettings? smtp = null)
     {
         _kind = kind; _editing = existing != null; _existingSmtp = smtp;
         Text = (existing == null ? "Add " : "Edit ") + title;
@@ -34,7 +34,7 @@ internal sealed class NotificationDestinationDialog : Form
         _name.Text = existing?.Name ?? title;
         Field("Name", _name);
 
-        if (kind == DestinationKind.Mail)
+        if (kind == DestinationKind.Smtp)
         {
             // The common mail servers are MODES, not a free text field: people do not know
             // whether "TLS" means STARTTLS or implicit TLS, and they belong to ports 587 and 465
@@ -50,7 +50,7 @@ internal sealed class NotificationDestinationDialog : Form
             _security.SelectedIndex = smtp is null ? 0 : smtp.Security switch
             {
                 SmtpSecurity.None => 2,
-                SmtpSecurity.ImplicitTls => 1,
+                SmtpSecurity.SslOnConnect => 1,
                 _ => 0,
             };
             // While editing saved mail settings the port is left alone, so a custom port the user
@@ -148,17 +148,17 @@ internal sealed class NotificationDestinationDialog : Form
         string? problem = null;
         if (DestinationName.Length == 0)
             problem = "Enter a name.";
-        else if (_kind == DestinationKind.Mail)
+        else if (_kind == DestinationKind.Smtp)
         {
             // The index order must match the items added in the constructor: 0 STARTTLS, 1
             // implicit TLS, 2 none.
             var security = _security.SelectedIndex switch
             {
-                1 => SmtpSecurity.ImplicitTls,
+                1 => SmtpSecurity.SslOnConnect,
                 2 => SmtpSecurity.None,
                 _ => SmtpSecurity.StartTls,
             };
-            string[] recipients = _to.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] recipients = _to.Text.Split(',', ';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
             // An empty user name or password becomes null; for an edit the password label tells
             // the user empty keeps the saved one.
             var smtp = new SmtpSettings(

@@ -583,7 +583,7 @@ internal sealed class NotificationsPanel : UserControl
         SmtpSettings? smtp = null;
         // Only e-mail destinations have SMTP settings. They are loaded before the dialog opens so
         // it can show them, and a failed load cancels the edit.
-        if (method.Kind == DestinationKind.SmtpOut && !await GuardAsync(async () => smtp = await _hub.GetSmtpAsync(destination.Id)))
+        if (method.Kind == DestinationKind.Smtp && !await GuardAsync(async () => smtp = await _hub.GetSmtpAsync(destination.Id)))
         {
             return;
         }
@@ -712,12 +712,12 @@ internal sealed class NotificationsPanel : UserControl
     /// </summary>
     private static readonly Method[] Methods =
     {
-        new(DestinationKind.SmtpOut, "E-mail", "Your own mail server (SMTP). ExpressGuard sends the mail itself; nothing goes through SOLMEVIO. Ask your mail administrator for the server name, port and login."),
+        new(DestinationKind.Smtp, "E-mail", "Your own mail server (SMTP). ExpressGuard sends the mail itself; nothing goes through SOLMEVIO. Ask your mail administrator for the server name, port and login."),
         new(DestinationKind.TeamsWebhook, "Microsoft Teams", "In Teams: channel menu (...) > Workflows > \"Post to a channel when a webhook request is received\", then paste the link it shows."),
         new(DestinationKind.SlackWebhook, "Slack", "In Slack: api.slack.com/apps > Incoming Webhooks > Add New Webhook to Workspace, then paste the https://hooks.slack.com/services/... address."),
         new(DestinationKind.DiscordWebhook, "Discord", "Channel settings > Integrations > Webhooks > New Webhook > Copy Webhook URL."),
         new(DestinationKind.GoogleChatWebhook, "Google Chat", "In the space: Apps & integrations > Webhooks > Add webhook, then paste the address."),
-        new(DestinationKind.PagerDutyWebhook, "PagerDuty", "Service > Integrations > Add \"Events API v2\", then paste the 32-character Integration Key."),
+        new(DestinationKind.PagerDuty, "PagerDuty", "Service > Integrations > Add \"Events API v2\", then paste the 32-character Integration Key."),
         new(DestinationKind.GenericWebhook, "Webhook", "Any HTTPS address of yours. ExpressGuard posts JSON signed with a secret (shown once when you add it) so you can check a message came from here."),
     };
 }

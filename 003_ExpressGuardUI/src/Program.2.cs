@@ -51,7 +51,7 @@ internal static class Program
         AppDomain.CurrentDomain.UnhandledException += (_, e) => { if (e.ExceptionObject is Exception ex) Log.Fatal(ex, "UI.UnhandledException"); Log.CloseAndFlush(); };
 
         SOLMEVIO.Tools.WinFormsKit.ThemeManager.Initialize(SOLMEVIO.Tools.WinFormsKit.UiSettingsStore.PathFor("ExpressGuard"), SOLMEVIO.Tools.WinFormsKit.ThemeChoice.Dark);
-        _ = AppLicense.Initialize();
+        AppLicense.Initialize();
 
         Application.Run(new MainForm());
         // The async log sink buffers entries, so it is flushed here before exiting.
