@@ -21,7 +21,6 @@ namespace TelteFen.NotificationCentral
                 case "pagerduty": kind = DestinationKind.PagerDuty; return true;
                 case "webhook": kind = DestinationKind.GenericWebhook; return true;
                 case "smtp": kind = DestinationKind.Smtp; return true;
-                case "tray": kind = DestinationKind.LocalTray; return true;
             }
             return Enum.TryParse(text, true, out kind) && Enum.IsDefined(typeof(DestinationKind), kind);
         }
