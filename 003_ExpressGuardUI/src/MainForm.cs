@@ -32,7 +32,7 @@ internal sealed class MainForm : Form
     private readonly ToolStripMenuItem _trayStatus = new() { Enabled = false };
     private readonly ToolStripMenuItem _trayExpiry = new() { Enabled = false, Visible = false };
     private readonly System.Windows.Forms.Timer _poll = new() { Interval = 1000 };
-    private bool _exiting, _busy, _allowShow = !Program.StartInTray;
+    private bool _exiting, _busy;
     private long _lastFeedId = AlertService.ReadFeed().Select(a => a.Id).DefaultIfEmpty(0).Max();
 
     internal NotificationsPanel Notifications { get; }
@@ -97,20 +97,15 @@ internal sealed class MainForm : Form
         // Closing the window keeps ExpressGuard in the tray; Exit in the tray menu ends it.
         FormClosing += (_, e) => { if (!_exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
         FormClosed += (_, _) => { _poll.Stop(); _tray.Visible = false; AppLicense.LicenseChanged -= OnLicenseChanged; };
+        // Started with --tray the window goes to the tray as soon as it is made, until opened from there.
+        if (Program.StartInTray) { ShowInTaskbar = false; WindowState = FormWindowState.Minimized; Load += (_, _) => BeginInvoke(new Action(Hide)); }
         RefreshAll();
-    }
-
-    /// <summary>Started with --tray the window stays hidden until opened from the tray.</summary>
-    protected override void SetVisibleCore(bool value)
-    {
-        if (!_allowShow && value) { value = false; if (!IsHandleCreated) CreateHandle(); }
-        base.SetVisibleCore(value);
     }
 
     /// <summary>Ends the app (closing the window only hides it).</summary>
     internal void Exit() { _exiting = true; Close(); }
 
-    private void ShowWindow() { _allowShow = true; Show(); WindowState = FormWindowState.Normal; Activate(); }
+    private void ShowWindow() { ShowInTaskbar = true; Show(); WindowState = FormWindowState.Normal; Activate(); }
 
     // ---- building blocks
 
