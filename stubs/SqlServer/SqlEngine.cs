@@ -14,6 +14,8 @@ public sealed class DbFile
     public string Logical { get; set; } = "";
     public string Physical { get; set; } = "";
     public string Type { get; set; } = "D";
+    /// <summary>Bytes, as a backup records them.</summary>
+    public long Size { get; set; }
 }
 
 public sealed class Database
@@ -175,7 +177,8 @@ public sealed class SqlEngine
             throw new Failed(statement, new SqlError(3201, 16, $"Cannot open backup device '{path}'. Operating system error 3(The system cannot find the path specified.)."));
 
         string type = log ? "L" : diff ? "I" : "D";
-        var header = new BackupHeader(Guid.NewGuid().ToString("N"), db.Name, type, DateTime.UtcNow, db.Recovery, diff || log ? db.LastFullId : null, db.Files);
+        var header = new BackupHeader(Guid.NewGuid().ToString("N"), db.Name, type, DateTime.UtcNow, db.Recovery, diff || log ? db.LastFullId : null,
+            db.Files.Select(f => new DbFile { Logical = f.Logical, Physical = f.Physical, Type = f.Type, Size = Size(f.Physical) }).ToList());
         string content = File.ReadAllText(db.Files.First(f => f.Type == (log ? "L" : "D")).Physical);
         string body = Magic + "\n" + JsonSerializer.Serialize(header) + "\n" + Convert.ToBase64String(Encoding.UTF8.GetBytes(content)) + "\n";
         try { File.WriteAllText(path, body + Hash(body) + "\n"); }
@@ -198,7 +201,7 @@ public sealed class SqlEngine
     }
 
     private static ResultSet FileList(BackupHeader h) => new(["LogicalName", "PhysicalName", "Type", "Size"], "sssl",
-        h.Files.Select(f => new object?[] { f.Logical, f.Physical, f.Type, 8L * 1024 * 1024 }).ToList());
+        h.Files.Select(f => new object?[] { f.Logical, f.Physical, f.Type, f.Size }).ToList());
 
     private void Restore(string name, string path, string options)
     {
