@@ -25,6 +25,12 @@ public class SqlJobTests
     }
 
     [Fact]
+    public async Task Browsing_for_servers_finds_none_on_the_network_here_rather_than_failing()
+    {
+        Assert.Empty(await SqlDiscovery.FindNetworkAsync());
+    }
+
+    [Fact]
     public async Task A_wrong_password_fails_the_check_with_the_login_error()
     {
         using var f = new DataFolder();

@@ -67,7 +67,7 @@ public static class SqlDiscovery
         }
         catch (Exception ex) when (ex is InvalidOperationException
                                        or System.Data.Common.DbException or PlatformNotSupportedException
-                                       or TimeoutException) { }
+                                       or TimeoutException or NotImplementedException) { }
         return found;
     });
 
