@@ -149,10 +149,12 @@ public sealed class SqlEngine
         }
     }
 
-    /// <summary>An error that SQL Server reports with its "terminating abnormally" follow-up.</summary>
-    private sealed class Failed(string statement, SqlError first) : Exception(first.Message)
+    /// <summary>A statement's errors; a backup or restore adds SQL Server's "terminating abnormally" to its own.</summary>
+    private sealed class Failed : Exception
     {
-        public List<SqlError> Errors { get; } = [first, new SqlError(3013, 16, statement + " is terminating abnormally.")];
+        public Failed(string statement, SqlError first) : this(first, new SqlError(3013, 16, statement + " is terminating abnormally.")) { }
+        public Failed(params SqlError[] errors) : base(errors[0].Message) => Errors = [.. errors];
+        public List<SqlError> Errors { get; }
     }
 
     private static long Size(string path) => File.Exists(path) ? new FileInfo(path).Length : 0;
@@ -248,8 +250,8 @@ public sealed class SqlEngine
         var rows = lines.Skip(1).Take(Math.Max(0, lines.Length - 2)).ToList();
         var index = lines.Length >= 2 ? lines[lines.Length - 1] : "";
         if (!lines[0].StartsWith("EGSQL DATA ") || index != $"INDEX {rows.Count} {Hash(string.Join("\n", rows))}")
-            throw new Failed("DBCC CHECKDB", new SqlError(8951, 16, $"Table error: table 'records' (ID 581577110). Data row does not have a matching index row in the index 'PK_records' (ID 1). Database '{name}'."))
-            { Errors = { [1] = new SqlError(8989, 16, $"CHECKDB found 0 allocation errors and 1 consistency errors in database '{name}'.") } };
+            throw new Failed(new SqlError(8951, 16, $"Table error: table 'records' (ID 581577110). Data row does not have a matching index row in the index 'PK_records' (ID 1). Database '{name}'."),
+                new SqlError(8989, 16, $"CHECKDB found 0 allocation errors and 1 consistency errors in database '{name}'."));
     }
 
     private void Drop(string name)

@@ -54,7 +54,7 @@ public sealed class LocalSender : ILocalSender
     public static ILocalSender CreateGuarded(Func<HostRules> rules, ISmtpTransport smtp) => new LocalSender(rules, smtp);
 
     /// <summary>Where PagerDuty events go (Events API v2).</summary>
-    public string PagerDutyEventsUrl { get; set; } = "https://events.pagerduty.com/v2/enqueue";
+    private const string PagerDutyEventsUrl = "https://events.pagerduty.com/v2/enqueue";
 
     public async Task SendAsync(LocalDelivery d, CancellationToken ct)
     {
