@@ -17,13 +17,25 @@ public class UiTests
     private static readonly Lazy<Control> Ui = new(() =>
     {
         Control? control = null;
+        Exception? failure = null;
         using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        // The test host lets an exception end a thread silently, so a display that cannot be opened
+        // is handed to the tests here rather than leaving them waiting.
+        var thread = new Thread(() =>
+        {
+            try { Application.ThreadException += (_, e) => _loopFailure = e.Exception; control = new Control(); control.CreateControl(); }
+            catch (Exception e) { failure = e; }
+            finally { ready.Set(); }
+            if (failure is null) Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
-        return control!;
+        return failure is null ? control! : throw new InvalidOperationException("The UI thread did not start.", failure);
     });
+
+    /// <summary>An exception that reached the UI thread's loop, where WinForms would show a dialog that nobody under Xvfb closes.</summary>
+    private static Exception? _loopFailure;
 
     /// <summary>Creates MainForm on the UI thread, shows it unless it starts in the tray, runs the body there and closes it.</summary>
     private static void OnUiThread(bool tray, Action<MainForm> body)
@@ -37,6 +49,7 @@ public class UiTests
             catch (Exception e) { failure = e; }
             finally { Program.StartInTray = false; form.Exit(); form.Dispose(); }
         }));
+        failure ??= Interlocked.Exchange(ref _loopFailure, null);
         if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
     }
 
@@ -110,6 +123,7 @@ public class UiTests
         OnUiThread(true, form =>
         {
             PumpUntil(() => StatusStore.Load().Databases.Values.Any(d => d.LastFullOkUtc != null));
+            PumpUntil(() => All(form).OfType<ListView>().First().Items.Count == 1);
             Assert.False(form.Visible);
         });
     }
