@@ -49,7 +49,7 @@ public sealed class AzureBlobDestination : IDestination
             // DeleteIfExists so a test blob already removed does not fail the test.
             await blob.DeleteIfExistsAsync(cancellationToken: ct);
         }
-        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException)
+        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException or AggregateException)
         {
             throw Fail("test", ex);
         }
@@ -63,7 +63,7 @@ public sealed class AzureBlobDestination : IDestination
             // files.
             await _container.GetBlobClient(Prefix + remoteName).UploadAsync(localPath, overwrite: true, cancellationToken: ct);
         }
-        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException)
+        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException or AggregateException)
         {
             throw Fail("upload", ex);
         }
@@ -84,7 +84,7 @@ public sealed class AzureBlobDestination : IDestination
             }
             return list;
         }
-        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException)
+        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException or AggregateException)
         {
             throw Fail("listing", ex);
         }
@@ -97,7 +97,7 @@ public sealed class AzureBlobDestination : IDestination
             // Missing blobs are no error, like File.Delete for folders.
             await _container.GetBlobClient(Prefix + Path.GetFileName(remoteName)).DeleteIfExistsAsync(cancellationToken: ct);
         }
-        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException)
+        catch (Exception ex) when (ex is RequestFailedException or HttpRequestException or AggregateException)
         {
             throw Fail("delete", ex);
         }
