@@ -114,6 +114,8 @@ internal sealed class BackupHistoryDialog : Form
             await using var host = new SqlHostFactory().Create(_instance);
             // Asks for at most 60 history rows for the chosen database.
             var history = await host.BackupHistoryAsync(database, 60, default);
+            // A load that another database's or a later one's overtook shows nothing.
+            if (!database.Equals(_db.SelectedItem)) return;
             // BeginUpdate/EndUpdate keep the list from redrawing on each added row.
             _list.BeginUpdate();
             _list.Items.Clear();

@@ -518,16 +518,18 @@ internal sealed class NotificationsPanel : UserControl
         DestinationInfo? created = null;
         string? secret = null;
         TestResult? test = null;
-        // The create and the first test run inside one guarded call. If either throws, or the call
-        // is refused as busy, nothing more is shown for this add.
-        if (!await GuardAsync(async () =>
+        // The create and the first test run inside one guarded call. If the create throws, or the
+        // call is refused as busy, nothing more is shown for this add; once created, the secret is
+        // shown and the list refreshed even when the test throws.
+        await GuardAsync(async () =>
         {
             var added = await _hub.CreateAsync(method.Kind, dlg.DestinationName, dlg.Target);
             created = added.Destination;
             secret = added.SigningSecret;
             _status("Added " + created.Name + ". Sending a test...");
             test = await _hub.TestAsync(created.Id);
-        }) || created is null)
+        });
+        if (created is null)
         {
             return;
         }
@@ -540,8 +542,7 @@ internal sealed class NotificationsPanel : UserControl
                 "The signing secret of this webhook (shown only once; ExpressGuard signs every message with it):\r\n\r\n" + secret,
                 "ExpressGuard", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
-        // A null test means the test call itself did not return a result. That case falls through
-        // to the "delivered" message, the same as a "Sent" outcome.
+        // A null test means the test call itself threw; its error stays on the status line.
         if (test is not null && !IsOk(test))
         {
             var keep = MessageBox.Show(
@@ -553,15 +554,15 @@ internal sealed class NotificationsPanel : UserControl
                 // The Id is copied before the second guarded call, which deletes the destination
                 // that was just created when the user declines to keep it.
                 var id = created.Id;
-                await GuardAsync(async () => await _hub.DeleteAsync(id));
-                _status("Not added: the test failed.");
+                if (await GuardAsync(async () => await _hub.DeleteAsync(id)))
+                    _status("Not added: the test failed.");
             }
             else
             {
                 _status("Saved without a working test: " + (test.Error ?? test.Outcome));
             }
         }
-        else
+        else if (test is not null)
         {
             _status("Added " + created.Name + ": the test message was delivered.");
         }

@@ -202,7 +202,8 @@ public sealed class SqlEngine
         return (JsonSerializer.Deserialize<BackupHeader>(lines[1])!, Encoding.UTF8.GetString(Convert.FromBase64String(lines[2])));
     }
 
-    private static ResultSet FileList(BackupHeader h) => new(["LogicalName", "PhysicalName", "Type", "Size"], "sssl",
+    /// <summary>Size is numeric(20,0), as SQL Server gives it.</summary>
+    private static ResultSet FileList(BackupHeader h) => new(["LogicalName", "PhysicalName", "Type", "Size"], "sssn",
         h.Files.Select(f => new object?[] { f.Logical, f.Physical, f.Type, f.Size }).ToList());
 
     private void Restore(string name, string path, string options)

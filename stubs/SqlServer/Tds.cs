@@ -14,7 +14,7 @@ public sealed class SqlError(int number, byte @class, string message) : Exceptio
     public byte Class { get; } = @class;
 }
 
-/// <summary>One result set: column names with their types ('s' nvarchar, 'i' int, 'l' bigint, 'b' bit, 'd' datetime) and rows.</summary>
+/// <summary>One result set: column names with their types ('s' nvarchar, 'i' int, 'l' bigint, 'n' numeric(20,0), 'b' bit, 'd' datetime) and rows.</summary>
 public sealed record ResultSet(string[] Names, string Types, List<object?[]> Rows);
 
 /// <summary>What a batch gives back: result sets, or errors (the first one's number is the exception's).</summary>
@@ -233,6 +233,7 @@ internal sealed class TokenWriter
                 case 'i': Byte(0x26); Byte(4); break;
                 case 'l': Byte(0x26); Byte(8); break;
                 case 'b': Byte(0x68); Byte(1); break;
+                case 'n': Byte(0x6C); Byte(13); Byte(20); Byte(0); break;   // numeric(20,0): 13 bytes
                 default: Byte(0x6F); Byte(8); break;
             }
             BVarChar(set.Names[i]);
@@ -251,6 +252,7 @@ internal sealed class TokenWriter
                     case 'i': if (v is null) Byte(0); else { Byte(4); Int(Convert.ToInt32(v)); } break;
                     case 'l': if (v is null) Byte(0); else { Byte(8); Long(Convert.ToInt64(v)); } break;
                     case 'b': if (v is null) Byte(0); else { Byte(1); Byte((bool)v ? (byte)1 : (byte)0); } break;
+                    case 'n': if (v is null) Byte(0); else { Byte(13); Byte(1); Long(Convert.ToInt64(v)); Int(0); } break;   // sign 1 (positive), 12 bytes
                     default:
                         if (v is null) { Byte(0); break; }
                         var t = (DateTime)v;

@@ -125,6 +125,11 @@ public class CliTests
         Assert.Contains("Wrong passphrase", error);
         Assert.False(File.Exists(Path.Combine(f.Root, "wrong.bak")));
 
+        // A cancelled token stops either direction.
+        Assert.ThrowsAny<OperationCanceledException>(() => BackupCrypto.Encrypt(plain, Path.Combine(f.Root, "cancelled.egz"), "right passphrase", new CancellationToken(true)));
+        Assert.ThrowsAny<OperationCanceledException>(() => BackupCrypto.Decrypt(sealedFile, Path.Combine(f.Root, "cancelled.bak"), "right passphrase", new CancellationToken(true)));
+        Assert.False(File.Exists(Path.Combine(f.Root, "cancelled.bak")));
+
         var bytes = File.ReadAllBytes(sealedFile);
         bytes[bytes.Length / 2] ^= 1;
         File.WriteAllBytes(sealedFile, bytes);

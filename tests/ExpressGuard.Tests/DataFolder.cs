@@ -41,8 +41,8 @@ public sealed class DataFolder : IDisposable
     }
 
     /// <summary>
-    /// Runs one command as expressguard-cli's Main does: a thread of its own waits for it and then
-    /// ends, which lets go of the run lock as the end of the process does.
+    /// Runs one command as expressguard-cli's Main does, on a thread of its own that waits for it and
+    /// then ends, as the process does.
     /// </summary>
     public Task<(int Code, string Output, string Error)> RunAsync(params string[] args)
     {

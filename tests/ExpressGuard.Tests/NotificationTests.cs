@@ -49,6 +49,8 @@ public class NotificationTests
         Assert.True(hook.Received.TryTake(out var sample, Wait));
         Assert.Contains("[Sample] Backup of Sales", sample.Body);
 
+        // A cancelled call stops before it takes the store's lock, and changes nothing.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new NotificationHub().DeleteAsync(created.Destination.Id, new CancellationToken(true)));
         Assert.Equal(0, (await f.RunAsync("alerts", "remove", created.Destination.Id.ToString())).Code);
         Assert.Empty(await new NotificationHub().ListAsync());
     }

@@ -58,6 +58,8 @@ public class SqlJobTests
         Assert.Single(Directory.GetFiles(folder, "*_FULL.bak"));
         Assert.Contains("Full", (await f.RunAsync("list-backups")).Output);
         Assert.Matches(@"ok\s+Accounts\s+full \d\d-\d\d \d\d:\d\d", (await f.RunAsync("status")).Output);
+        // The saved status keeps finding a database by its name in any case.
+        Assert.NotNull(StatusStore.Load().For(id, "ACCOUNTS").LastFullOkUtc);
 
         Assert.Equal(0, (await f.RunAsync("backup", "--kind", "diff")).Code);
         Assert.Equal(0, (await f.RunAsync("backup", "--kind", "log", "--database", "Accounts")).Code);
@@ -96,6 +98,13 @@ public class SqlJobTests
         (code, output, _) = await f.RunAsync("run-due");
         Assert.Equal((0, ""), (code, output));
         Assert.Equal("Nothing was due.", StatusStore.Load().LastRunSummary);
+
+        // In one process, as the tray app's loop runs: a run on the thread that holds the lock is
+        // refused, and a lock let go on another thread than the one that took it frees the next run.
+        var held = Runner.TryLock();
+        Assert.Null(await Runner.RunDueAsync());
+        await Task.Run(() => held!.Dispose());
+        Assert.NotNull(await Task.Run(() => Runner.RunDueAsync()));
     }
 
     [Fact]

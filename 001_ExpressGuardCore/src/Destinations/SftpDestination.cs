@@ -45,7 +45,9 @@ public sealed class SftpDestination : IDestination
     {
         // Reuses a live connection; a dropped one falls through and is replaced.
         if (_client is { IsConnected: true }) return _client;
+        // Forgotten once disposed: a failed reconnect must not leave a disposed client to be asked next time.
         _client?.Dispose();
+        _client = null;
         var c = new SftpClient(_c.Host, _c.Port, _c.User, _password)
         {
             OperationTimeout = TimeSpan.FromMinutes(30),
@@ -78,6 +80,11 @@ public sealed class SftpDestination : IDestination
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or SshException or IOException)
         {
             throw new DestinationException("Cannot connect to the SFTP server " + _c.Host + ": " + ex.Message, ex);
+        }
+        finally
+        {
+            // A client that did not connect is let go before its error goes up.
+            if (!c.IsConnected) c.Dispose();
         }
         // Only stored after a successful connect, so a failed attempt is not reused.
         _client = c;

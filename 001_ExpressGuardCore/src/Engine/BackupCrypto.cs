@@ -69,7 +69,7 @@ public static class BackupCrypto
             // the chunks, and anything written after Finish would never be sealed. leaveOpen keeps
             // chunks alive for Finish.
             using (var zip = new GZipStream(chunks, CompressionLevel.Fastest, leaveOpen: true))
-                plain.CopyTo(zip);                      // copies in 80 KB pieces: the plaintext never sits whole in memory
+                Copy(plain, zip, ct);                   // copies in 80 KB pieces: the plaintext never sits whole in memory
             chunks.Finish();
         }
         CryptographicOperations.ZeroMemory(key);
@@ -94,12 +94,23 @@ public static class BackupCrypto
             // Each chunk authenticates before a byte of it reaches the decompressor: a corrupted backup stops at the first forged chunk.
             using var chunks = new ChunkReader(encrypted, key);
             using var zip = new GZipStream(chunks, CompressionMode.Decompress);
-            zip.CopyTo(output);
+            Copy(zip, output, ct);
             chunks.EnsureFinished();            // the backup is complete only if its last chunk was seen
         }
         finally
         {
             CryptographicOperations.ZeroMemory(key);
+        }
+    }
+
+    /// <summary>Stream.CopyTo that stops at <paramref name="ct"/> between two pieces.</summary>
+    private static void Copy(Stream from, Stream to, CancellationToken ct)
+    {
+        var buffer = new byte[81920];
+        for (int n; (n = from.Read(buffer, 0, buffer.Length)) > 0;)
+        {
+            ct.ThrowIfCancellationRequested();
+            to.Write(buffer, 0, n);
         }
     }
 

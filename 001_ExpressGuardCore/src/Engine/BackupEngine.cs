@@ -116,6 +116,12 @@ public sealed partial class BackupEngine
                 if (host != null) await host.DisposeAsync();
                 continue;
             }
+            catch when (host != null)
+            {
+                // Any other failure (a cancelled listing, a failing alert) ends the pass; the host goes first.
+                await host.DisposeAsync();
+                throw;
+            }
 
             await using (host)
             {

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ExpressGuard.Core.Config;
 
 namespace ExpressGuard.Core.Engine;
@@ -16,6 +17,7 @@ public sealed class RunStatus
     /// Keys are "instance|database" as built by Key; the case-insensitive comparer means a database
     /// renamed only in case keeps its status.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]   // loading fills this dictionary, keeping its comparer
     public Dictionary<string, DbStatus> Databases { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Heartbeat of the guard itself; the watchdog reads it.</summary>
@@ -32,6 +34,7 @@ public sealed class RunStatus
     public List<string> OpenProblems { get; set; } = new();
 
     /// <summary>Databases already reported as having no compression.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public HashSet<string> NoCompression { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Human-readable line about the last completed run, shown in the app.</summary>

@@ -29,22 +29,43 @@ public static class Runner
         // ACL; that counts as "held" rather than an error.
         try { m = MutexAcl.Create(false, LockName, out _, security); }
         catch (UnauthorizedAccessException) { return null; }
-        // A zero timeout means a busy lock returns null at once instead of queuing a second run
-        // behind the first.
-        try { return m.WaitOne(0) ? new Releaser(m) : Dispose(m); }
-        catch (AbandonedMutexException) { return new Releaser(m); }
-
-        static IDisposable? Dispose(Mutex m) { m.Dispose(); return null; }
+        var releaser = new Releaser(m);
+        return releaser.Held ? releaser : null;
     }
 
-    private sealed class Releaser(Mutex m) : IDisposable
+    /// <summary>
+    /// A mutex belongs to the thread that took it, is taken again at once by that same thread, and
+    /// only that thread can release it, while a run resumes after its awaits on other threads. So
+    /// the mutex is taken, held and released on a thread of its own, one per lock.
+    /// </summary>
+    private sealed class Releaser : IDisposable
     {
+        private readonly ManualResetEventSlim _release = new();
+        private readonly Thread _owner;
+        public bool Held { get; private set; }
+
+        public Releaser(Mutex m)
+        {
+            var settled = new ManualResetEventSlim();
+            _owner = new Thread(() =>
+            {
+                // A zero timeout means a busy lock returns null at once instead of queuing a second
+                // run behind the first.
+                try { Held = m.WaitOne(0); }
+                catch (AbandonedMutexException) { Held = true; }
+                settled.Set();
+                if (Held) { _release.Wait(); m.ReleaseMutex(); }
+                m.Dispose();
+            }) { IsBackground = true, Name = "ExpressGuard run lock" };
+            _owner.Start();
+            settled.Wait();
+        }
+
         public void Dispose()
         {
-            // ReleaseMutex throws if this thread is not the owner, which can happen after an await
-            // resumes on another thread; the handle is still disposed either way.
-            try { m.ReleaseMutex(); } catch (ApplicationException) { }
-            m.Dispose();
+            _release.Set();
+            _owner.Join();
+            _release.Dispose();
         }
     }
 
@@ -143,14 +164,14 @@ public static class Runner
                          .Where(i => instanceId is null || i.Id == instanceId ||
                                      i.Server.Equals(instanceId, StringComparison.OrdinalIgnoreCase)))
             {
-                ISqlHost host;
+                ISqlHost? host = null;
                 IReadOnlyList<DatabaseInfo> all;
                 try
                 {
                     host = new SqlHostFactory().Create(inst);
                     all = await host.ListDatabasesAsync(ct);
                 }
-                catch (SqlHostException ex) { results.Add((inst.Server, kind, JobResult.Failed(ex.Message))); continue; }
+                catch (SqlHostException ex) { if (host != null) await host.DisposeAsync(); results.Add((inst.Server, kind, JobResult.Failed(ex.Message))); continue; }
 
                 await using (host)
                 {

@@ -87,7 +87,7 @@ public static class SqlDiscovery
         host = host.Trim();
         // An empty target counts as local.
         if (host.Length == 0) return true;
-        if (host is "." or "(local)" or "localhost" or "127.0.0.1" or "::1" or "[::1]") return true;
+        if (host.ToLowerInvariant() is "." or "(local)" or "localhost" or "127.0.0.1" or "::1" or "[::1]") return true;
         if (host.StartsWith("(localdb)", StringComparison.OrdinalIgnoreCase)) return true;
         if (!host.Equals(machineName, StringComparison.OrdinalIgnoreCase))
         {

@@ -178,7 +178,7 @@ public sealed class SqlHost : ISqlHost, IAsyncDisposable
                 r.GetString(r.GetOrdinal("LogicalName")),
                 r.GetString(r.GetOrdinal("PhysicalName")),
                 r.GetString(r.GetOrdinal("Type")),
-                r.GetInt64(r.GetOrdinal("Size"))));
+                (long)r.GetDecimal(r.GetOrdinal("Size"))));   // numeric(20,0)
         }
         return list;
     }, $"RESTORE FILELISTONLY FROM DISK = {S(path)}", ct);

@@ -53,7 +53,7 @@ public sealed class NotificationHub
 
     /// <summary>Open the store (flushing on the way out), under the cross-process lock.</summary>
     private async Task<T> WithAsync<T>(
-        Func<LocalNotificationService, LocalNotificationDispatcher, Task<T>> body, CancellationToken ct = default)
+        Func<LocalNotificationService, LocalNotificationDispatcher, Task<T>> body, CancellationToken ct)
     {
         // The lock is taken before the folder is created or the store is opened, so two processes
         // never create or load the file at the same moment.
@@ -254,7 +254,7 @@ public sealed class NotificationHub
 
     /// <summary>All destinations. Returns an empty list while no store exists.</summary>
     public Task<IReadOnlyList<DestinationInfo>> ListAsync(CancellationToken ct = default) =>
-        HasStore ? WithAsync((s, _) => s.ListDestinationsAsync(null, null, ct))
+        HasStore ? WithAsync((s, _) => s.ListDestinationsAsync(null, null, ct), ct)
                : Task.FromResult<IReadOnlyList<DestinationInfo>>([]);
 
     /// <summary>
@@ -265,19 +265,19 @@ public sealed class NotificationHub
         IReadOnlyList<string>?  eventTypes = null, CancellationToken ct = default) =>
         WithAsync((s, _) => s.CreateDestinationAsync(new CreateDestinationRequest(
             "local", name, kind.ToString(), target, eventTypes,
-            CreatedBy: Environment.UserName), ct));
+            CreatedBy: Environment.UserName), ct), ct);
 
     public Task<DestinationInfo> UpdateAsync(Guid id, UpdateDestinationRequest request, CancellationToken ct = default) =>
-        WithAsync((s, _) => s.UpdateDestinationAsync(id, null, request, ct));
+        WithAsync((s, _) => s.UpdateDestinationAsync(id, null, request, ct), ct);
 
     public Task<bool> DeleteAsync(Guid id, CancellationToken ct = default) =>
-        WithAsync((s, _) => s.DeleteDestinationAsync(id, null, ct));
+        WithAsync((s, _) => s.DeleteDestinationAsync(id, null, ct), ct);
 
     public Task<TestResult> TestAsync(Guid id, CancellationToken ct = default) =>
-        WithAsync((s, _) => s.TestDestinationAsync(id, null, ct));
+        WithAsync((s, _) => s.TestDestinationAsync(id, null, ct), ct);
 
     public Task<SmtpSettings> GetSmtpAsync(Guid id, CancellationToken ct = default) =>
-        WithAsync((s, _) => s.GetSmtpSettingsAsync(id, ct));
+        WithAsync((s, _) => s.GetSmtpSettingsAsync(id, ct), ct);
 
     /// <summary>Newest delivery attempts across all destinations, tagged with the channel's name.</summary>
     public async Task<IReadOnlyList<(string DestinationName, DeliveryInfo Delivery)>> RecentDeliveriesAsync(
