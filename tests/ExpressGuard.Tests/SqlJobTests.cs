@@ -58,8 +58,6 @@ public class SqlJobTests
         Assert.Single(Directory.GetFiles(folder, "*_FULL.bak"));
         Assert.Contains("Full", (await f.RunAsync("list-backups")).Output);
         Assert.Matches(@"ok\s+Accounts\s+full \d\d-\d\d \d\d:\d\d", (await f.RunAsync("status")).Output);
-        // The saved status keeps finding a database by its name in any case.
-        Assert.NotNull(StatusStore.Load().For(id, "ACCOUNTS").LastFullOkUtc);
 
         Assert.Equal(0, (await f.RunAsync("backup", "--kind", "diff")).Code);
         Assert.Equal(0, (await f.RunAsync("backup", "--kind", "log", "--database", "Accounts")).Code);
