@@ -49,8 +49,15 @@ public class NotificationTests
         Assert.True(hook.Received.TryTake(out var sample, Wait));
         Assert.Contains("[Sample] Backup of Sales", sample.Body);
 
-        // A cancelled call stops before it takes the store's lock, and changes nothing.
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new NotificationHub().DeleteAsync(created.Destination.Id, new CancellationToken(true)));
+        // A cancelled call that finds the store's lock busy stops waiting, and changes nothing.
+        Task deleting;
+        using (var busy = new Mutex(false, NotificationHub.LockName))
+        {
+            busy.WaitOne();
+            deleting = new NotificationHub().DeleteAsync(created.Destination.Id, new CancellationToken(true));
+            busy.ReleaseMutex();
+        }
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => deleting);
         Assert.Equal(0, (await f.RunAsync("alerts", "remove", created.Destination.Id.ToString())).Code);
         Assert.Empty(await new NotificationHub().ListAsync());
     }
