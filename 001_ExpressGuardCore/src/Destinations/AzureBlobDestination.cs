@@ -39,7 +39,7 @@ public sealed class AzureBlobDestination : IDestination
     private static DestinationException Fail(string what, Exception ex) =>
         new("Azure Blob " + what + " failed: " + ex.Message, ex);
 
-    public async System.Threading.Tasks.Task TestAsync(System.Threading.CancellationToken ct)
+    public async Task TestAsync(CancellationToken ct)
     {
         var name = TestFile.Name;
         try
@@ -55,7 +55,7 @@ public sealed class AzureBlobDestination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task UploadAsync(string localPath, string remoteName, System.Threading.CancellationToken ct)
+    public async Task UploadAsync(string localPath, string remoteName, CancellationToken ct)
     {
         try
         {
@@ -69,11 +69,11 @@ public sealed class AzureBlobDestination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<RemoteFile>> ListAsync(System.Threading.CancellationToken ct)
+    public async Task<IReadOnlyList<RemoteFile>> ListAsync(CancellationToken ct)
     {
         try
         {
-            var list = new System.Collections.Generic.List<RemoteFile>();
+            var list = new List<RemoteFile>();
             await foreach (var b in _container.GetBlobsAsync(prefix: Prefix, cancellationToken: ct))
             {
                 // Blob names start with Prefix because the listing was filtered by it.
@@ -90,7 +90,7 @@ public sealed class AzureBlobDestination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task DeleteAsync(string remoteName, System.Threading.CancellationToken ct)
+    public async Task DeleteAsync(string remoteName, CancellationToken ct)
     {
         try
         {

@@ -16,7 +16,7 @@ public sealed class FolderDestination : IDestination
         _folder = folder;
     }
 
-    public async System.Threading.Tasks.Task TestAsync(System.Threading.CancellationToken ct)
+    public async Task TestAsync(CancellationToken ct)
     {
         // Checked up front because Path.Combine with an empty folder would write into the working
         // directory.
@@ -39,7 +39,7 @@ public sealed class FolderDestination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task UploadAsync(string localPath, string remoteName, System.Threading.CancellationToken ct)
+    public async Task UploadAsync(string localPath, string remoteName, CancellationToken ct)
     {
         try
         {
@@ -62,14 +62,14 @@ public sealed class FolderDestination : IDestination
         }
     }
 
-    public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<RemoteFile>> ListAsync(System.Threading.CancellationToken ct)
+    public Task<IReadOnlyList<RemoteFile>> ListAsync(CancellationToken ct)
     {
         try
         {
             // A folder not yet created counts as empty rather than as an error.
             if (!Directory.Exists(_folder))
-                return System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IReadOnlyList<RemoteFile>>(Array.Empty<RemoteFile>());
-            return System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IReadOnlyList<RemoteFile>>(new DirectoryInfo(_folder)
+                return Task.FromResult<IReadOnlyList<RemoteFile>>(Array.Empty<RemoteFile>());
+            return Task.FromResult<IReadOnlyList<RemoteFile>>(new DirectoryInfo(_folder)
                 .EnumerateFiles()
                 .Where(f => !f.Name.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
                 .Select(f => new RemoteFile(f.Name, f.Length, f.LastWriteTimeUtc))
@@ -81,14 +81,14 @@ public sealed class FolderDestination : IDestination
         }
     }
 
-    public System.Threading.Tasks.Task DeleteAsync(string remoteName, System.Threading.CancellationToken ct)
+    public Task DeleteAsync(string remoteName, CancellationToken ct)
     {
         try
         {
             // GetFileName strips any path so a delete cannot leave the folder; a missing file is
             // no error with File.Delete.
             File.Delete(Path.Combine(_folder, Path.GetFileName(remoteName)));
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -55,7 +55,7 @@ public sealed class S3Destination : IDestination
     private static DestinationException Fail(string what, Exception ex) =>
         new("S3 " + what + " failed: " + (ex is AmazonS3Exception s3 ? s3.ErrorCode + " - " + s3.Message : ex.Message), ex);
 
-    public async System.Threading.Tasks.Task TestAsync(System.Threading.CancellationToken ct)
+    public async Task TestAsync(CancellationToken ct)
     {
         var name = TestFile.Name;
         try
@@ -73,7 +73,7 @@ public sealed class S3Destination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task UploadAsync(string localPath, string remoteName, System.Threading.CancellationToken ct)
+    public async Task UploadAsync(string localPath, string remoteName, CancellationToken ct)
     {
         try
         {
@@ -90,11 +90,11 @@ public sealed class S3Destination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<RemoteFile>> ListAsync(System.Threading.CancellationToken ct)
+    public async Task<IReadOnlyList<RemoteFile>> ListAsync(CancellationToken ct)
     {
         try
         {
-            var list = new System.Collections.Generic.List<RemoteFile>();
+            var list = new List<RemoteFile>();
             string? token = null;
             do
             {
@@ -125,7 +125,7 @@ public sealed class S3Destination : IDestination
         }
     }
 
-    public async System.Threading.Tasks.Task DeleteAsync(string remoteName, System.Threading.CancellationToken ct)
+    public async Task DeleteAsync(string remoteName, CancellationToken ct)
     {
         try
         {

@@ -99,7 +99,7 @@ public sealed class SftpDestination : IDestination
         : "The SFTP server's host key is not the one accepted before (" + message + "). "
           + "If the server was replaced, edit the destination and press Test to accept the new key.";
 
-    public System.Threading.Tasks.Task TestAsync(System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.Run(() =>
+    public Task TestAsync(CancellationToken ct) => Task.Run(() =>
     {
         var name = TestFile.Name;
         var c = Client();
@@ -125,7 +125,7 @@ public sealed class SftpDestination : IDestination
         }
     }
 
-    public System.Threading.Tasks.Task UploadAsync(string localPath, string remoteName, System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.Run(() =>
+    public Task UploadAsync(string localPath, string remoteName, CancellationToken ct) => Task.Run(() =>
     {
         try
         {
@@ -146,13 +146,13 @@ public sealed class SftpDestination : IDestination
         }
     }, ct);
 
-    public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<RemoteFile>> ListAsync(System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.Run(() =>
+    public Task<IReadOnlyList<RemoteFile>> ListAsync(CancellationToken ct) => Task.Run(() =>
     {
         try
         {
             var c = Client();
             // A missing directory counts as empty, as for folders.
-            if (Dir != "." && !c.Exists(Dir)) return (System.Collections.Generic.IReadOnlyList<RemoteFile>)Array.Empty<RemoteFile>();
+            if (Dir != "." && !c.Exists(Dir)) return (IReadOnlyList<RemoteFile>)Array.Empty<RemoteFile>();
             return c.ListDirectory(Dir)
                 .Where(f => f.IsRegularFile && !f.Name.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
                 .Select(f => new RemoteFile(f.Name, f.Length, f.LastWriteTimeUtc))
@@ -164,7 +164,7 @@ public sealed class SftpDestination : IDestination
         }
     }, ct);
 
-    public System.Threading.Tasks.Task DeleteAsync(string remoteName, System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.Run(() =>
+    public Task DeleteAsync(string remoteName, CancellationToken ct) => Task.Run(() =>
     {
         try
         {
