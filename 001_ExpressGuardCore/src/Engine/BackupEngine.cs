@@ -482,7 +482,7 @@ public sealed partial class BackupEngine
     /// Free bytes on the volume that holds a folder, or null for a network path or when
     /// the volume cannot be read.
     /// </summary>
-    private static Int64? FreeSpace(string folder)
+    private static long? FreeSpace(string folder)
     {
         try
         {

@@ -16,16 +16,16 @@ public static class RetentionPlanner
     {
         // A non-positive keep window disables pruning entirely.
         if (keepDays <= 0 || items.Count == 0) return Array.Empty<string>();
-        var ver = items.Where(i => i.Kind == BackupKind.Full && i.Verified).OrderBy(i => i.TimeUtc).ToList();
-        if (ver.Count == 0) return Array.Empty<string>();                    // nothing verified-full yet: touch nothing
+        var verifiedFulls = items.Where(i => i.Kind == BackupKind.Full && i.Verified).OrderBy(i => i.TimeUtc).ToList();
+        if (verifiedFulls.Count == 0) return Array.Empty<string>();          // nothing verified-full yet: touch nothing
         var cutoff = nowUtc.AddDays(-keepDays);
-        var newestV = ver[^1];
+        var newestVerified = verifiedFulls[^1];
         // This is the newest verified full at or before the cutoff. If there is none, MinValue
         // makes every item count as protected, so nothing is pruned. Example: keepDays 14 and now
         // day 30 give cutoff day 16. With verified fulls on days 1, 10 and 20, protectFrom is day
         // 10, so only items before day 10 go.
-        var protectFrom = ver.LastOrDefault(f => f.TimeUtc <= cutoff)?.TimeUtc ?? DateTime.MinValue;
-        if (newestV.TimeUtc < protectFrom) protectFrom = newestV.TimeUtc;
+        var protectFrom = verifiedFulls.LastOrDefault(f => f.TimeUtc <= cutoff)?.TimeUtc ?? DateTime.MinValue;
+        if (newestVerified.TimeUtc < protectFrom) protectFrom = newestVerified.TimeUtc;
         var prune = new List<string>();
         // Unverified fulls and differentials or logs older than protectFrom are pruned as well.
         foreach (var it in items)

@@ -7,7 +7,7 @@ namespace ExpressGuard.Core.Engine;
 /// <summary>
 /// The state one guard run leaves for the next: the heartbeat time, when each
 /// database was last seen, which alerts went out and since when, and which
-/// problems are still open. Unlike <see cref="Settings"/> nothing here is
+/// problems are still open. Unlike <see cref="AppSettings"/> nothing here is
 /// configuration; a server restart that forgot the open problems would send a
 /// second "all clear".
 /// </summary>

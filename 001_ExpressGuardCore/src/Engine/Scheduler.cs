@@ -27,7 +27,7 @@ public static class Scheduler
         // Diffs retry every 15 minutes within a window, three attempts at most.
         if (plan.DiffEveryHours > 0 && PeriodicDue(s, "Diff",
                 Latest(s.LastDiffOkUtc, s.LastFullOkUtc),
-                TimeSpan.FromHours(plan.DiffEveryHours), TimeSpan.FromMinutes(15), nowUtc))
+                TimeSpan.FromHours(plan.DiffEveryHours), TimeSpan.FromMinutes(RetryMinutes), nowUtc))
             runs.Add(JobKind.Diff);
 
         if (fullRecovery && plan.LogEveryMinutes > 0 && PeriodicDue(s, "Log",
@@ -72,7 +72,7 @@ public static class Scheduler
         if (s.LastFullOkUtc is null) slot = "initial";
         else if (s.LastFullOkUtc.Value.ToLocalTime() >= LastFullSlot(plan, nowLocal)) return false;
         else slot = LastFullSlot(plan, nowLocal).ToString("o", System.Globalization.CultureInfo.InvariantCulture);
-        return Throttle(s, "Full", slot, TimeSpan.FromMinutes(15), nowUtc);
+        return Throttle(s, "Full", slot, TimeSpan.FromMinutes(RetryMinutes), nowUtc);
     }
 
     // ---- diff and log: periodic off the last success, no backlog ----
