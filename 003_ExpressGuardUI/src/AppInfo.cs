@@ -35,7 +35,7 @@ internal static class AppInfo
     /// </summary>
     private static string InfoVersion()
     {
-        var info = typeof(AppInfo).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var info = typeof(AppInfo).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
         // Split always yields at least one element, so [0] cannot fail even when no '+' is
         // present.

@@ -95,14 +95,14 @@ internal sealed class NotificationDestinationDialog : Form
             }
         }
 
-        var help2 = new Label
+        var helpLabel = new Label
         {
             Text = help + "\r\n\r\nA test message is sent when you press OK.",
             AutoSize = true, MaximumSize = new Size(500, 0), Margin = new Padding(0, 8, 0, 0),
             ForeColor = SystemColors.GrayText,
         };
-        grid.Controls.Add(help2);
-        grid.SetColumnSpan(help2, 2);
+        grid.Controls.Add(helpLabel);
+        grid.SetColumnSpan(helpLabel, 2);
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
         var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };

@@ -133,7 +133,6 @@ internal sealed class NotificationsPanel : UserControl
             list.Columns.Add("Name", 170);
             list.Columns.Add("Sends to", 230);
             list.Columns.Add("Status", 330);
-            list.SelectedIndexChanged += (_, _) => { };
             _lists[method.Kind] = list;
             var tab = new TabPage(method.Title) { Tag = method };
             tab.Controls.Add(list);

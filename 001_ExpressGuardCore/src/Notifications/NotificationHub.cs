@@ -292,7 +292,7 @@ public sealed class NotificationHub
             foreach (var d in await s.ListDestinationsAsync(ct: ct).ConfigureAwait(false))
                 foreach (var item in await s.ListDeliveriesAsync(d.Id, take: take, ct: ct).ConfigureAwait(false))
                     all.Add((d.Name, item));
-            return (IReadOnlyList<(string, DeliveryInfo)>)all.OrderByDescending(x => x.Item2.AttemptUtc).Take(take).ToList();
+            return all.OrderByDescending(x => x.Item2.AttemptUtc).Take(take).ToList();
         }, ct).ConfigureAwait(false);
     }
 
