@@ -207,7 +207,7 @@ internal sealed class MainForm : Form
             var results = await Runner.RunNowAsync(null, null, JobKind.Full, Say);
             Say(results is null ? "Another ExpressGuard run is in progress. Try again in a minute."
                 : results.Count == 0 ? "Nothing to back up (no instance or database)."
-                : $"{results.Count(r => r.Result.Ok)} of {results.Count} backups succeeded." + string.Concat(results.Where(r => !r.Result.Ok).Select(r => " " + r.Instance + ": " + r.Result.Message)));
+                : $"{results.Count(r => r.Result.Ok)} of {results.Count} backups succeeded." + string.Concat(results.Where(r => !r.Result.Ok).Select(r => " " + r.Name + ": " + r.Result.Message)));
         }
         finally { _busy = false; }
         await RefreshStatusAsync(true);

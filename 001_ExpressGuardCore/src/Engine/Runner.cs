@@ -85,7 +85,7 @@ public static class Runner
     }
 
     /// <summary>Run whatever is due. Returns null when another instance holds the mutex.</summary>
-    public static async Task<IReadOnlyList<(string Instance, JobKind Job, JobResult Result)>?> RunDueAsync(
+    public static async Task<IReadOnlyList<(string Name, JobKind Job, JobResult Result)>?> RunDueAsync(
         Action<string>? progress = null, CancellationToken ct = default)
     {
         using var _lock = TryLock();
@@ -143,7 +143,7 @@ public static class Runner
         finally { StatusStore.Save(status); }
     }
 
-    public static async Task<IReadOnlyList<(string Instance, JobKind Job, JobResult Result)>?> RunNowAsync(
+    public static async Task<IReadOnlyList<(string Name, JobKind Job, JobResult Result)>?> RunNowAsync(
         string? instanceId, string? database, JobKind kind, Action<string>? progress = null,
         CancellationToken ct = default)
     {
