@@ -30,9 +30,8 @@ public sealed class SqlHostFactory : ISqlHostFactory
         {
             // The credential is keyed by instance Id, not server name, so two instances on the
             // same server keep separate passwords.
-            var pw = CredentialStore.TryGet("sql:" + instance.Id, out var why, null);
-            if (pw is null) throw new SqlHostException($"The SQL login password for {instance.Server} is not available. {why}");
-            password = pw;
+            password = CredentialStore.TryGet("sql:" + instance.Id, out var why);
+            if (password is null) throw new SqlHostException($"The SQL login password for {instance.Server} is not available. {why}");
         }
         return new SqlHost(instance, password);
     }
