@@ -286,13 +286,13 @@ public sealed class NotificationHub
         if (!HasStore) return [];
         return await WithAsync(async (s, _) =>
         {
-            var all = new List<(string, DeliveryInfo)>();
+            var all = new List<(string DestinationName, DeliveryInfo Delivery)>();
             // Each destination contributes up to take items. With 4 destinations and take = 50, up
             // to 200 are gathered, then cut to the newest 50.
             foreach (var d in await s.ListDestinationsAsync(ct: ct).ConfigureAwait(false))
                 foreach (var item in await s.ListDeliveriesAsync(d.Id, take: take, ct: ct).ConfigureAwait(false))
                     all.Add((d.Name, item));
-            return all.OrderByDescending(x => x.Item2.AttemptUtc).Take(take).ToList();
+            return all.OrderByDescending(x => x.Delivery.AttemptUtc).Take(take).ToList();
         }, ct).ConfigureAwait(false);
     }
 
