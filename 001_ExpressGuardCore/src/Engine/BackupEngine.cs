@@ -142,8 +142,8 @@ public sealed partial class BackupEngine
                         JobResult r = await RunJobAsync(inst, host, db, job, ct);
                         results.Add((db.Name, job, r));
 
-                        // A failed full backup stops the later jobs for this database, presumably
-                        // because they depend on it; other job failures let the rest run.
+                        // A failed full backup stops the later jobs for this database, which build
+                        // on it; other job failures let the rest run.
                         if (!r.Ok && job == JobKind.Full) break;
                     }
 
