@@ -10,12 +10,12 @@ namespace ExpressGuard.Core.Destinations;
 // container itself.
 public sealed class AzureBlobDestination : IDestination
 {
-    private readonly DestinationConfig _c;
+    private readonly DestinationConfig _config;
     private readonly BlobContainerClient _container;
 
     public AzureBlobDestination(DestinationConfig c, string secret)
     {
-        _c = c;
+        _config = c;
         try
         {
             // A secret starting with "http" is taken as a container SAS URL, anything else as an
@@ -34,7 +34,7 @@ public sealed class AzureBlobDestination : IDestination
     /// <summary>
     /// Same prefix rule as S3: outer slashes trimmed, one trailing slash added.
     /// </summary>
-    private string Prefix => string.IsNullOrWhiteSpace(_c.Location) ? "" : _c.Location.Trim('/') + "/";
+    private string Prefix => string.IsNullOrWhiteSpace(_config.Location) ? "" : _config.Location.Trim('/') + "/";
 
     private static DestinationException Fail(string what, Exception ex) =>
         new("Azure Blob " + what + " failed: " + ex.Message, ex);

@@ -12,12 +12,12 @@ namespace ExpressGuard.Core.Destinations;
 // which. AmazonS3Exception adds no other usable distinction here.
 public sealed class S3Destination : IDestination
 {
-    private readonly DestinationConfig _c;
+    private readonly DestinationConfig _config;
     private readonly AmazonS3Client _s3;
 
     public S3Destination(DestinationConfig c, string secret)
     {
-        _c = c;
+        _config = c;
         var cfg = new AmazonS3Config
         {
             ForcePathStyle = true,                  // MinIO and most S3-compatibles insist on it
@@ -50,7 +50,7 @@ public sealed class S3Destination : IDestination
     /// <summary>
     /// E.g. Location "/backups/sql/" gives "backups/sql/"; S3 keys take no leading slash.
     /// </summary>
-    private string Prefix => string.IsNullOrWhiteSpace(_c.Location) ? "" : _c.Location.Trim('/') + "/";
+    private string Prefix => string.IsNullOrWhiteSpace(_config.Location) ? "" : _config.Location.Trim('/') + "/";
 
     private static DestinationException Fail(string what, Exception ex) =>
         new("S3 " + what + " failed: " + (ex is AmazonS3Exception s3 ? s3.ErrorCode + " - " + s3.Message : ex.Message), ex);
@@ -63,9 +63,9 @@ public sealed class S3Destination : IDestination
             // Unlike the folder and SFTP tests this writes and deletes without listing.
             await _s3.PutObjectAsync(new PutObjectRequest
             {
-                BucketName = _c.Bucket, Key = Prefix + name, ContentBody = "ExpressGuard destination test. Safe to delete.",
+                BucketName = _config.Bucket, Key = Prefix + name, ContentBody = "ExpressGuard destination test. Safe to delete.",
             }, ct);
-            await _s3.DeleteObjectAsync(_c.Bucket, Prefix + name, ct);
+            await _s3.DeleteObjectAsync(_config.Bucket, Prefix + name, ct);
         }
         catch (Exception ex) when (ex is AmazonS3Exception or AmazonServiceException or AmazonClientException or HttpRequestException)
         {
@@ -81,7 +81,7 @@ public sealed class S3Destination : IDestination
             using var tu = new TransferUtility(_s3);
             await tu.UploadAsync(new TransferUtilityUploadRequest
             {
-                BucketName = _c.Bucket, Key = Prefix + remoteName, FilePath = localPath,
+                BucketName = _config.Bucket, Key = Prefix + remoteName, FilePath = localPath,
             }, ct);
         }
         catch (Exception ex) when (ex is AmazonS3Exception or AmazonServiceException or AmazonClientException or HttpRequestException)
@@ -100,7 +100,7 @@ public sealed class S3Destination : IDestination
             {
                 var page = await _s3.ListObjectsV2Async(new ListObjectsV2Request
                 {
-                    BucketName = _c.Bucket, Prefix = Prefix, ContinuationToken = token,
+                    BucketName = _config.Bucket, Prefix = Prefix, ContinuationToken = token,
                 }, ct);
                 foreach (var o in page.S3Objects ?? [])
                 {
@@ -129,7 +129,7 @@ public sealed class S3Destination : IDestination
     {
         try
         {
-            await _s3.DeleteObjectAsync(_c.Bucket, Prefix + Path.GetFileName(remoteName), ct);
+            await _s3.DeleteObjectAsync(_config.Bucket, Prefix + Path.GetFileName(remoteName), ct);
         }
         catch (Exception ex) when (ex is AmazonS3Exception or AmazonServiceException or AmazonClientException or HttpRequestException)
         {

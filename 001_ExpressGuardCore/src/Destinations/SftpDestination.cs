@@ -10,13 +10,13 @@ namespace ExpressGuard.Core.Destinations;
 // The OperationTimeout is sized for a multi-gigabyte dump over a slow line.
 public sealed class SftpDestination : IDestination
 {
-    private readonly DestinationConfig _c;
+    private readonly DestinationConfig _config;
     private readonly string _password;
     private SftpClient? _client;
 
     public SftpDestination(DestinationConfig c, string password)
     {
-        _c = c;
+        _config = c;
         // A null password becomes empty so the client constructor gets a string.
         _password = password ?? "";
     }
@@ -37,7 +37,7 @@ public sealed class SftpDestination : IDestination
     /// Trailing slashes are trimmed so joining with "/" never doubles them; no location means the
     /// login directory.
     /// </summary>
-    private string Dir => string.IsNullOrWhiteSpace(_c.Location) ? "." : _c.Location.TrimEnd('/');
+    private string Dir => string.IsNullOrWhiteSpace(_config.Location) ? "." : _config.Location.TrimEnd('/');
 
     // Connections do not self-heal: after a hiccup the client is disposed and
     // the next operation reconnects, otherwise every later run would fail.
@@ -48,7 +48,7 @@ public sealed class SftpDestination : IDestination
         // Forgotten once disposed: a failed reconnect must not leave a disposed client to be asked next time.
         _client?.Dispose();
         _client = null;
-        var c = new SftpClient(_c.Host, _c.Port, _c.User, _password)
+        var c = new SftpClient(_config.Host, _config.Port, _config.User, _password)
         {
             OperationTimeout = TimeSpan.FromMinutes(30),
         };
@@ -61,7 +61,7 @@ public sealed class SftpDestination : IDestination
             // Trust only exactly the fingerprint the operator accepted
             // earlier; any other key is refused and the connection fails.
             e.CanTrust = AcceptAnyHostKey
-                || (_c.HostKeySha256.Length > 0 && fp == _c.HostKeySha256);
+                || (_config.HostKeySha256.Length > 0 && fp == _config.HostKeySha256);
         };
         try
         {
@@ -79,7 +79,7 @@ public sealed class SftpDestination : IDestination
         }
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or SshException or IOException)
         {
-            throw new DestinationException("Cannot connect to the SFTP server " + _c.Host + ": " + ex.Message, ex);
+            throw new DestinationException("Cannot connect to the SFTP server " + _config.Host + ": " + ex.Message, ex);
         }
         finally
         {
@@ -94,7 +94,7 @@ public sealed class SftpDestination : IDestination
     // ExpressGuard refuses a server key it does not recognise - there is no
     // shell to accept it interactively. Saying exactly that beats showing the
     // raw library error.
-    private string HostKeyHelp(string message) => _c.HostKeySha256.Length == 0
+    private string HostKeyHelp(string message) => _config.HostKeySha256.Length == 0
         ? "The SFTP server's host key has not been accepted yet. Open ExpressGuard, edit the destination and press Test to accept it."
         : "The SFTP server's host key is not the one accepted before (" + message + "). "
           + "If the server was replaced, edit the destination and press Test to accept the new key.";

@@ -58,12 +58,12 @@ public sealed partial class BackupEngine
         }
 
         long size = new FileInfo(path).Length;
-        Manifest manifest = Manifest.Load(inst.Id, db.Name, _o.ManifestDir);
+        Manifest manifest = Manifest.Load(inst.Id, db.Name, _options.ManifestDir);
         Reconcile(manifest, inst, db.Name);
         // Reconcile has just added the new file as unverified; this entry replaces it.
         manifest.Entries.RemoveAll(e => e.File == path);
         manifest.Entries.Add(new BackupEntry { File = path, Kind = kind, TimeUtc = time, SizeBytes = size, Verified = Plan.Verify });
-        manifest.Save(_o.ManifestDir);
+        manifest.Save(_options.ManifestDir);
 
         switch (kind)
         {
@@ -93,7 +93,7 @@ public sealed partial class BackupEngine
         st.LastKind = JobKind.RestoreTest.ToString();
         string alertKey = "restoretest:" + inst.Id + ":" + db.Name;
 
-        Manifest manifest = Manifest.Load(inst.Id, db.Name, _o.ManifestDir);
+        Manifest manifest = Manifest.Load(inst.Id, db.Name, _options.ManifestDir);
         Reconcile(manifest, inst, db.Name);
         BackupEntry? full = manifest.LastVerified(BackupKind.Full);
         if (full is null) return JobResult.Skip("No verified full backup of " + db.Name + " to restore yet.");

@@ -18,23 +18,23 @@ public sealed partial class BackupEngine
     private readonly ISqlHostFactory _sql;
     private readonly IDestinationFactory _dests;
     private readonly AlertService _alerts;
-    private readonly EngineOptions _o;
+    private readonly EngineOptions _options;
 
     /// <summary>Build an engine over settings, the run status, and the seams: how to
     /// talk to SQL, the destination factory, the alert service, and the options.</summary>
     public BackupEngine(AppSettings settings, RunStatus status, ISqlHostFactory sql,
         IDestinationFactory dests, AlertService alerts, EngineOptions options)
     { _settings = settings; _status = status; _sql = sql; _dests = dests; _alerts = alerts;
-      _o = options; }
+      _options = options; }
 
     private BackupPlan Plan => _settings.Plan;
-    private bool Paid => _o.IsPaid();
-    private DateTime UtcNow => _o.UtcNow();
+    private bool Paid => _options.IsPaid();
+    private DateTime UtcNow => _options.UtcNow();
     /// <summary>
     /// A supplied local clock wins; otherwise local time is derived from the UTC clock so tests can
     /// drive both with one clock.
     /// </summary>
-    private DateTime LocalNow => _o.LocalNow?.Invoke() ?? UtcNow.ToLocalTime();
+    private DateTime LocalNow => _options.LocalNow?.Invoke() ?? UtcNow.ToLocalTime();
 
     private IEnumerable<DestinationConfig> ActiveDestinations =>
         Paid ? _settings.Destinations.Where(d => d.Enabled) : Array.Empty<DestinationConfig>();
@@ -269,7 +269,7 @@ public sealed partial class BackupEngine
         string? passphrase = null;
         if (encrypt)
         {
-            passphrase = _o.Passphrase();
+            passphrase = _options.Passphrase();
             // With encryption on and no passphrase, nothing is uploaded rather than sending plain
             // files; the alert stays until a pass finds the passphrase again.
             if (string.IsNullOrEmpty(passphrase))
@@ -303,10 +303,10 @@ public sealed partial class BackupEngine
                 string uploadPath = entry.File;
                 if (encrypt)
                 {
-                    Directory.CreateDirectory(_o.StagingDir ?? Paths.StagingDir);
+                    Directory.CreateDirectory(_options.StagingDir ?? Paths.StagingDir);
                     // A fresh random staging name per file keeps concurrent or leftover staged
                     // copies from colliding.
-                    staged = Path.Combine(_o.StagingDir ?? Paths.StagingDir, Guid.NewGuid().ToString("N") + ".egz");
+                    staged = Path.Combine(_options.StagingDir ?? Paths.StagingDir, Guid.NewGuid().ToString("N") + ".egz");
                     // Encrypted once per file and the same staged copy goes to every destination
                     // still missing it; length is taken from the staged file, because that is what
                     // is uploaded.
@@ -324,7 +324,7 @@ public sealed partial class BackupEngine
                         entry.Copies[d.Id] = UtcNow;
                         // Saved after each successful copy so a later crash does not upload the
                         // same file to that destination again.
-                        manifest.Save(_o.ManifestDir);
+                        manifest.Save(_options.ManifestDir);
                         await _alerts.ResolveAsync(key,
                             "Off-site copy to " + d.DisplayName + " works again",
                             "A backup was copied to " + d.DisplayName + ".", ct);
@@ -365,7 +365,7 @@ public sealed partial class BackupEngine
         string remoteName, long length, CancellationToken ct)
     {
         string err = "unknown error";
-        for (int attempt = 1; attempt <= Math.Max(1, _o.UploadAttempts); attempt++)
+        for (int attempt = 1; attempt <= Math.Max(1, _options.UploadAttempts); attempt++)
         {
             try
             {
@@ -393,7 +393,7 @@ public sealed partial class BackupEngine
             Log.Warning("Off-site copy to {Destination}, attempt {Attempt}: {Reason}", d.DisplayName, attempt, err);
             // No delay after the last attempt. The loop runs at least once even when
             // UploadAttempts is zero or negative, and then no delay ever follows.
-            if (attempt < _o.UploadAttempts) await Task.Delay(_o.RetryDelay(attempt), ct);
+            if (attempt < _options.UploadAttempts) await Task.Delay(_options.RetryDelay(attempt), ct);
         }
         return err;
     }
@@ -427,7 +427,7 @@ public sealed partial class BackupEngine
                 { Log.Warning("Retention could not remove {File}: {Reason}", file, x.Message); }
             }
         }
-        manifest.Save(_o.ManifestDir);
+        manifest.Save(_options.ManifestDir);
 
         foreach (DestinationConfig d in dests)
         {
@@ -461,7 +461,7 @@ public sealed partial class BackupEngine
             }
         }
 
-        manifest.Save(_o.ManifestDir);
+        manifest.Save(_options.ManifestDir);
     }
 
     // ------------------------------------------------------------------ restore test
